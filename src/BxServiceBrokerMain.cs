@@ -572,6 +572,9 @@ public class BxServiceBrokerMain
 
         if (myDiscoveryServer != null)
             myDiscoveryServer.Close();
+
+        if (myProcessMonitor != null)
+            myProcessMonitor.RequestStop();
     }
 
     // try to load dll, suppose config has been placed in same directory as service

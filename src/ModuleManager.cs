@@ -6,7 +6,7 @@ using System.Reflection;
 using System.IO;
 using Microsoft.Practices.Unity;
 using BxServiceLib.Configuration;
-using BxServiceBrokerMain;
+using static BxServiceBroker.BxServiceBrokerMain;
 using NLog;
 using BxServiceBroker.Admin.Data;
 using BxServiceBroker.Broker;
