@@ -1,0 +1,156 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using BxServiceBroker;
+using Xunit;
+
+namespace BxServiceBroker.Tests
+{
+    /// <summary>One broker for the whole test run, started in-process in service mode with a configuration of its own.</summary>
+    public class BrokerFixture : IDisposable
+    {
+        public const int Port = 50331;
+        public static readonly string BinDir = Path.GetDirectoryName(typeof(BrokerFixture).Assembly.Location);
+        public static readonly string LogFile = Path.Combine(BinDir, "logs", "BxServiceBroker.log");
+        public readonly string DataDir = NewDataDir();
+        public BxServiceBrokerMain Broker;
+        public ModuleManager ModuleManager;
+        public readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri("http://localhost:" + Port + "/") };
+
+        public BrokerFixture()
+        {
+            // The test host's base folder is not this one: Mono would take its own pre-release Web API
+            // from the GAC, and NLog would not find NLog.config, so both are taken from here.
+            Assembly.LoadFrom(Path.Combine(BinDir, "System.Web.Http.dll"));
+            Assembly.LoadFrom(Path.Combine(BinDir, "System.Net.Http.Formatting.dll"));
+            NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.Combine(BinDir, "NLog.config"));
+            ((NLog.Targets.FileTarget)NLog.LogManager.Configuration.FindTargetByName("file")).FileName = LogFile;
+            NLog.LogManager.ReconfigExistingLoggers();
+            Start();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Start()
+        {
+
+            Environment.SetEnvironmentVariable("BX_COMMONAPPDATA", DataDir);
+            WriteConfig(DataDir, Port, "BxTestModule.webapi.dll",
+                "<Parameter Name=\"KILLTIME\" Value=\"3\" /><Parameter Name=\"CONCURRENTTASKS\" Value=\"1\" /><Parameter Name=\"LOGCOMMDATA\" Value=\"true\" />");
+            // Mono's WCF channel listener sometimes hands the self-host a null accept result
+            // (HttpSelfHostServer.BeginAcceptChannel throws NullReferenceException): start again.
+            for (int attempt = 1; ; attempt++)
+            {
+                Broker = new BxServiceBrokerMain { IsService = true };
+                try
+                {
+                    Broker.Run();
+                    break;
+                }
+                catch (AggregateException x) when (attempt < 5 && x.GetBaseException() is NullReferenceException)
+                {
+                    Console.WriteLine("Start attempt " + attempt + " failed: " + x.GetBaseException().Message);
+                    try { Broker.Stop(); } catch (Exception) { }
+                }
+            }
+            object monitor = typeof(BxServiceBrokerMain).GetField("myProcessMonitor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Broker);
+            ModuleManager = (ModuleManager)typeof(ControllerProcessMonitor).GetField("myModuleManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor);
+        }
+
+        public void Dispose()
+        {
+            Broker.Stop();
+        }
+
+        public static string NewDataDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "bxsb-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>The configuration file: databases DB, TWO and CHK assigned to the broker, with the given parameters.</summary>
+        public static void WriteConfig(string dataDir, int port, string modules, string moreParameters)
+        {
+            string db(string name) => "<Database CompanyName=\"" + name + " Ltd\" DatabaseName=\"" + name + "\" Server=\"localhost\" Port=\"30015\" />";
+            Directory.CreateDirectory(Path.Combine(dataDir, "BX"));
+            File.WriteAllText(Path.Combine(dataDir, "BX", "BxServiceConfiguration.xml"),
+                "<BxServiceConfiguration><ServiceConfig><GlobalParameters /></ServiceConfig><DatabaseConfig><Databases>"
+                + db("DB") + db("TWO") + db("CHK") + "</Databases></DatabaseConfig><Services>"
+                + "<Service ID=\"BXServiceBroker\" Name=\"BxServiceBroker\" Type=\"winservice\" WindowsServiceName=\"BXServiceBroker\"><Parameters>"
+                + "<Parameter Name=\"PORT\" Value=\"" + port + "\" /><Parameter Name=\"MODULES\" Value=\"" + modules + "\" />" + moreParameters
+                + "</Parameters><Databases><Database>DB</Database><Database>TWO</Database><Database>CHK</Database></Databases></Service></Services></BxServiceConfiguration>");
+        }
+
+        public HttpResponseMessage Send(HttpMethod method, string path, string basicUser = null, HttpContent content = null)
+        {
+            var request = new HttpRequestMessage(method, path) { Content = content };
+            if (basicUser != null)
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.GetEncoding("iso-8859-1").GetBytes(basicUser + ":pw")));
+            return Client.SendAsync(request).Result;
+        }
+
+        public HttpResponseMessage Get(string path, string basicUser = null)
+        {
+            return Send(HttpMethod.Get, path, basicUser);
+        }
+
+        public static string Body(HttpResponseMessage response)
+        {
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        public static string ReadLog()
+        {
+            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                return new StreamReader(stream).ReadToEnd();
+        }
+
+        /// <summary>Starts a broker process (mono BxServiceBroker.exe, or another program on it) with its own data folder.</summary>
+        public static Process StartProcess(string dataDir, string program, string arguments)
+        {
+            var info = new ProcessStartInfo(program, arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardInput = true,
+                WorkingDirectory = BinDir
+            };
+            info.EnvironmentVariables["BX_COMMONAPPDATA"] = dataDir;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        /// <summary>Whether something answers HTTP on the port within the time.</summary>
+        public static bool Answers(int port, int waitMillis)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(waitMillis);
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
+            {
+                do
+                {
+                    try
+                    {
+                        client.GetAsync("http://localhost:" + port + "/api/admin_status").Wait();
+                        return true;
+                    }
+                    catch (AggregateException)
+                    {
+                        Thread.Sleep(300);
+                    }
+                } while (DateTime.Now < deadline);
+            }
+            return false;
+        }
+    }
+
+    [CollectionDefinition("Broker")]
+    public class BrokerCollection : ICollectionFixture<BrokerFixture>
+    {
+    }
+}
