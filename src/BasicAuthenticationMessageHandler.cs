@@ -115,7 +115,10 @@ namespace BxServiceBroker
                 Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("test", "Basic"), new string[] { });
             }
 
-            return base.SendAsync(r, cancellationToken).ContinueWith(responseToCompleteTask =>
+            // Run on a task of its own: under Mono the self-host calls here from a delegate callback,
+            // where Thread.Interrupt and Abort wait until the callback returns, so a kill would
+            // never reach the action.
+            return Task.Run(() => base.SendAsync(r, cancellationToken)).ContinueWith(responseToCompleteTask =>
             {
                 var response = responseToCompleteTask.Result;
 

@@ -598,7 +598,7 @@ namespace BxServiceBroker
         public IList<RequestLogEntry> GetLogsReverseOrder(int limit)
         {
             // A lot of cloning --> but little complicated situation
-            var revlog = (from item in myRequestLogger.RequestLog select (item.CloneWithoutDetails())).Reverse().ToList();
+            var revlog = (from item in myRequestLogger.RequestLog select (item.CloneWithoutDetails())).Reverse().Take(limit).ToList();
             return revlog;
         }
         public List<RequestStatistics> GetPageStatitics()

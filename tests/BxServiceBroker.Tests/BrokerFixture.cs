@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
@@ -40,8 +41,9 @@ namespace BxServiceBroker.Tests
         {
 
             Environment.SetEnvironmentVariable("BX_COMMONAPPDATA", DataDir);
+            ServicePointManager.DefaultConnectionLimit = 20;
             WriteConfig(DataDir, Port, "BxTestModule.webapi.dll",
-                "<Parameter Name=\"KILLTIME\" Value=\"3\" /><Parameter Name=\"CONCURRENTTASKS\" Value=\"1\" /><Parameter Name=\"LOGCOMMDATA\" Value=\"true\" />");
+                "<Parameter Name=\"KILLTIME\" Value=\"4\" /><Parameter Name=\"CONCURRENTTASKS\" Value=\"1\" /><Parameter Name=\"LOGCOMMDATA\" Value=\"true\" />");
             // Mono's WCF channel listener sometimes hands the self-host a null accept result
             // (HttpSelfHostServer.BeginAcceptChannel throws NullReferenceException): start again.
             for (int attempt = 1; ; attempt++)

@@ -24,7 +24,7 @@ namespace BxServiceBroker.Tests
         {
             string config = File.ReadAllText(Path.Combine(broker.DataDir, "BX", "BxServiceConfiguration.xml"));
             Assert.Contains("Name=\"EXITIFANYMODULELOADINGFAILS\" Value=\"true\"", config);
-            Assert.Contains("Name=\"KILLTIME\" Value=\"3\"", config);
+            Assert.Contains("Name=\"KILLTIME\" Value=\"4\"", config);
 
             string status = BrokerFixture.Body(broker.Get("api/admin_status"));
             Assert.Contains("{\"ModuleName\":\"BxTestModule.webapi.dll\",\"RunStatus\":\"OK\"", status);

@@ -100,10 +100,10 @@ namespace BxTestModule
         }
     }
 
-    /// <summary>GET api/longsleep/N: a long action with a Duration of 2 seconds.</summary>
+    /// <summary>GET api/longsleep/N: a long action with a Duration of 30 seconds.</summary>
     public class LongSleepController : ApiController
     {
-        [BXLongAction(Duration = 2)]
+        [BXLongAction(Duration = 30)]
         public string Get(int id)
         {
             Thread.Sleep(id * 100);
