@@ -598,10 +598,45 @@ namespace BxServiceBroker
 
     class Program
     {
+        // -port N and -modules a.dll,b.dll override the configuration; -service starts the service.
         static void Main(string[] args)
         {
+            var runParams = new BxServiceBrokerMain.RunParameters();
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "-port") runParams.ForcePort = int.Parse(args[i + 1]);
+                if (args[i] == "-modules") runParams.ModulesToLoad = args[i + 1];
+            }
+            if (args.Contains("-service"))
+            {
+                System.ServiceProcess.ServiceBase.Run(new BrokerService(runParams));
+                return;
+            }
             BxServiceBrokerMain m = new BxServiceBrokerMain();
-            m.Run();
+            m.Run(runParams);
+        }
+    }
+
+    /// <summary>The broker as a service: OnStart runs it in service mode, OnStop stops it.</summary>
+    public class BrokerService : System.ServiceProcess.ServiceBase
+    {
+        private readonly BxServiceBrokerMain myBroker = new BxServiceBrokerMain { IsService = true };
+        private readonly BxServiceBrokerMain.RunParameters myRunParams;
+
+        public BrokerService(BxServiceBrokerMain.RunParameters runParams)
+        {
+            ServiceName = BrokerConfiguration.BXSERVICE_WINDOWSSERVICENAME;
+            myRunParams = runParams;
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            myBroker.Run(myRunParams);
+        }
+
+        protected override void OnStop()
+        {
+            myBroker.Stop();
         }
     }
 
