@@ -115,10 +115,11 @@ namespace BxServiceBroker
                 Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("test", "Basic"), new string[] { });
             }
 
-            // Run on a task of its own: under Mono the self-host calls here from a delegate callback,
-            // where Thread.Interrupt and Abort wait until the callback returns, so a kill would
-            // never reach the action.
-            return Task.Run(() => base.SendAsync(r, cancellationToken)).ContinueWith(responseToCompleteTask =>
+            // Run on a thread of its own: under Mono the self-host calls here from a delegate callback
+            // on a pool thread, where Thread.Interrupt and Abort wait until the callback returns, so
+            // a kill would never reach the action.
+            return Task.Factory.StartNew(() => base.SendAsync(r, cancellationToken), cancellationToken,
+                TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap().ContinueWith(responseToCompleteTask =>
             {
                 var response = responseToCompleteTask.Result;
 

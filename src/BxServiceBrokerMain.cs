@@ -202,6 +202,15 @@ public class BxServiceBrokerMain
             // further down take effect because they are added before OpenAsync.
             myServer = new HttpSelfHostServer(config);
 
+            // Under Mono each pending receive of the self-host blocks a pool thread, up to
+            // MaxConcurrentRequests per server, as many as the pool's default maximum; the pool
+            // gets that many more threads at hand for the requests themselves.
+            int reserve = 2 * config.MaxConcurrentRequests, workers, ports;
+            ThreadPool.GetMaxThreads(out workers, out ports);
+            ThreadPool.SetMaxThreads(workers + reserve, ports + reserve);
+            ThreadPool.GetMinThreads(out workers, out ports);
+            ThreadPool.SetMinThreads(workers + reserve, ports);
+
             if (fIsSSLEnabled)
             {
                 configSSL =  CreateSelfHostConfig(BrokerConfiguration.Me.BaseAddressSSL);
@@ -408,11 +417,6 @@ public class BxServiceBrokerMain
                 Stop();
         }
 
-        // A new delegate to the same method on the same instance compares equal to the one
-        // attached earlier, so -= removes that subscription.
-        AppDomain.CurrentDomain.AssemblyLoad -= new AssemblyLoadEventHandler(CurrentDomain_AssemblyLoad);
-        AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
-
         Logger.Info("Run() done"); 
 
     }
@@ -575,6 +579,11 @@ public class BxServiceBrokerMain
 
         if (myProcessMonitor != null)
             myProcessMonitor.RequestStop();
+
+        // A new delegate to the same method on the same instance compares equal to the one
+        // attached earlier, so -= removes that subscription.
+        AppDomain.CurrentDomain.AssemblyLoad -= new AssemblyLoadEventHandler(CurrentDomain_AssemblyLoad);
+        AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
     }
 
     // try to load dll, suppose config has been placed in same directory as service
@@ -604,9 +613,9 @@ public class BxServiceBrokerMain
             {
                 foreach (var assDir in myAssemblyDirectories)
                 {
-                    // Directory and file name are joined by plain concatenation, so each directory
-                    // entry must already end with a path separator.
-                    assemblyFilePath = assDir + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+                    // Directory and file name are joined as paths; the directories carry no
+                    // trailing separator.
+                    assemblyFilePath = Path.Combine(assDir, args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll");
                     if (File.Exists(assemblyFilePath))
                     {
                         var foundVersion = AssemblyName.GetAssemblyName(assemblyFilePath).Version;
@@ -618,7 +627,7 @@ public class BxServiceBrokerMain
                         }
                     }
 
-                    assemblyFilePath = assDir + args.Name.Substring(0, args.Name.IndexOf(",")) + ".exe";
+                    assemblyFilePath = Path.Combine(assDir, args.Name.Substring(0, args.Name.IndexOf(",")) + ".exe");
                     if (File.Exists(assemblyFilePath))
                     {
                         var foundVersion = AssemblyName.GetAssemblyName(assemblyFilePath).Version;

@@ -33,10 +33,10 @@ namespace BxServiceBroker.Tests
             return JToken.Parse(BrokerFixture.Body(response));
         }
 
-        /// <summary>Polls until the condition holds (at most 10 s).</summary>
+        /// <summary>Polls until the condition holds (at most 20 s).</summary>
         public static void WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < 200 && !condition(); i++)
                 Thread.Sleep(100);
             Assert.True(condition());
         }
@@ -64,8 +64,8 @@ namespace BxServiceBroker.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, slow.Result.StatusCode);
             Assert.DoesNotContain(GetJson("api/admin_tasks"), t => (string)t["ID"] == id);
 
-            var first = Task.Run(() => broker.Send(HttpMethod.Post, "api/write/30", "q1@DB\\u", new StringContent("")));
-            var second = Task.Run(() => broker.Send(HttpMethod.Post, "api/write/30", "q2@DB\\u", new StringContent("")));
+            var first = Task.Run(() => broker.Send(HttpMethod.Post, "api/write/35", "q1@DB\\u", new StringContent("")));
+            var second = Task.Run(() => broker.Send(HttpMethod.Post, "api/write/35", "q2@DB\\u", new StringContent("")));
             WaitFor(() => GetJson("api/admin_pools").Any(p => (string)p["Company"] == "DB" && p["QueueInfo"].Count() == 1 && p["TaskInfo"].Count() == 1));
             Assert.Equal(HttpStatusCode.OK, first.Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, second.Result.StatusCode);

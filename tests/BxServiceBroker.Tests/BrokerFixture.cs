@@ -17,6 +17,7 @@ namespace BxServiceBroker.Tests
     public class BrokerFixture : IDisposable
     {
         public const int Port = 50331;
+        public const int SslPort = 50332;
         public static readonly string BinDir = Path.GetDirectoryName(typeof(BrokerFixture).Assembly.Location);
         public static readonly string LogFile = Path.Combine(BinDir, "logs", "BxServiceBroker.log");
         public readonly string DataDir = NewDataDir();
@@ -42,8 +43,10 @@ namespace BxServiceBroker.Tests
 
             Environment.SetEnvironmentVariable("BX_COMMONAPPDATA", DataDir);
             ServicePointManager.DefaultConnectionLimit = 20;
+            PlaceCertificate();
             WriteConfig(DataDir, Port, "BxTestModule.webapi.dll",
-                "<Parameter Name=\"KILLTIME\" Value=\"4\" /><Parameter Name=\"CONCURRENTTASKS\" Value=\"1\" /><Parameter Name=\"LOGCOMMDATA\" Value=\"true\" />");
+                "<Parameter Name=\"SSLENABLE\" Value=\"true\" /><Parameter Name=\"SSLPORT\" Value=\"" + SslPort + "\" />"
+                + "<Parameter Name=\"KILLTIME\" Value=\"4\" /><Parameter Name=\"CONCURRENTTASKS\" Value=\"1\" /><Parameter Name=\"LOGCOMMDATA\" Value=\"true\" />");
             // Mono's WCF channel listener sometimes hands the self-host a null accept result
             // (HttpSelfHostServer.BeginAcceptChannel throws NullReferenceException): start again.
             for (int attempt = 1; ; attempt++)
@@ -67,6 +70,24 @@ namespace BxServiceBroker.Tests
         public void Dispose()
         {
             Broker.Stop();
+        }
+
+        /// <summary>A self-signed certificate where Mono's HTTP listener looks for the HTTPS port's.</summary>
+        private static void PlaceCertificate()
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            string cer = Path.Combine(dir, SslPort + ".cer");
+            if (File.Exists(cer))
+                return;
+            Directory.CreateDirectory(dir);
+            string key = Path.Combine(dir, SslPort + ".pem"), pem = Path.Combine(dir, SslPort + ".crt");
+            foreach (string arguments in new[]
+            {
+                "req -x509 -newkey rsa:2048 -nodes -keyout " + key + " -out " + pem + " -days 3650 -subj /CN=localhost",
+                "x509 -in " + pem + " -outform DER -out " + cer,
+                "rsa -in " + key + " -outform PVK -pvk-none -out " + Path.Combine(dir, SslPort + ".pvk")
+            })
+                Process.Start(new ProcessStartInfo("openssl", arguments) { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
         }
 
         public static string NewDataDir()

@@ -34,7 +34,7 @@ namespace BxServiceBroker.Tests
             lock (TestModule.Calls)
             {
                 Assert.Contains("Initialize 3", TestModule.Calls);
-                Assert.Contains("SetPorts " + BrokerFixture.Port + ",50232", TestModule.Calls);
+                Assert.Contains("SetPorts " + BrokerFixture.Port + "," + BrokerFixture.SslPort, TestModule.Calls);
                 Assert.Contains("SetConnectionManager", TestModule.Calls);
                 Assert.Contains("GetMaxConcurrentConnections TWO", TestModule.Calls);
                 Assert.Contains("BrokerReady", TestModule.Calls);
