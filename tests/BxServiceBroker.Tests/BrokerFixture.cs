@@ -149,6 +149,22 @@ namespace BxServiceBroker.Tests
             return Process.Start(info);
         }
 
+        /// <summary>Starts a broker process and waits until it answers on the port; starts it again when
+        /// Mono's channel listener failed the open (see the constructor).</summary>
+        public static Process StartAnswering(string dataDir, string program, string arguments, int port)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                var process = StartProcess(dataDir, program, arguments);
+                if (Answers(port, 30000))
+                    return process;
+                if (!process.HasExited)
+                    process.Kill();
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(attempt < 3 && output.Contains("BeginAcceptChannel"), output);
+            }
+        }
+
         /// <summary>Whether something answers HTTP on the port within the time.</summary>
         public static bool Answers(int port, int waitMillis)
         {

@@ -118,8 +118,8 @@ namespace BxServiceBroker.Tests
             var watch = Stopwatch.StartNew();
             var slow = broker.Client.GetAsync("api/sleep/300");
             var longAction = broker.Client.GetAsync("api/longsleep/60");
-            AdminTests.WaitFor(() => GetJson("api/admin_tasks").Count(t => (string)t["TaskName"] == "Sleep.Get" || (string)t["TaskName"] == "LongSleep.Get") == 2);
-            var tasks = GetJson("api/admin_tasks");
+            JToken tasks = null;
+            AdminTests.WaitFor(() => (tasks = GetJson("api/admin_tasks")).Count(t => (string)t["TaskName"] == "Sleep.Get" || (string)t["TaskName"] == "LongSleep.Get") == 2);
             Assert.Equal(4, (int)tasks.Single(t => (string)t["TaskName"] == "Sleep.Get")["TaskMaxDuration"]);
             Assert.Equal(30, (int)tasks.Single(t => (string)t["TaskName"] == "LongSleep.Get")["TaskMaxDuration"]);
 

@@ -31,10 +31,9 @@ namespace BxServiceBroker.Tests
         {
             string dataDir = BrokerFixture.NewDataDir();
             BrokerFixture.WriteConfig(dataDir, 50394, "", "<Parameter Name=\"DISCOVERY\" Value=\"false\" />");
-            var process = BrokerFixture.StartProcess(dataDir, "mono", "BxServiceBroker.exe -port 50393 -modules BxTestModule.webapi.dll");
+            var process = BrokerFixture.StartAnswering(dataDir, "mono", "BxServiceBroker.exe -port 50393 -modules BxTestModule.webapi.dll", 50393);
             try
             {
-                Assert.True(BrokerFixture.Answers(50393, 30000));
                 string status = new WebClient().DownloadString("http://localhost:50393/api/admin_status");
                 Assert.Contains("\"LoadedModules\":\"BxTestModule.webapi.dll, BxServiceBroker.Admin.WebAPI.dll\"", status);
             }
@@ -50,10 +49,9 @@ namespace BxServiceBroker.Tests
             string dataDir = BrokerFixture.NewDataDir();
             BrokerFixture.WriteConfig(dataDir, 50395, "", "<Parameter Name=\"DISCOVERY\" Value=\"false\" />");
             string serviceHost = "--debug -l:" + Path.Combine(dataDir, "service.lock") + " -d:" + BrokerFixture.BinDir + " BxServiceBroker.exe -service";
-            var service = BrokerFixture.StartProcess(dataDir, "mono-service", serviceHost);
+            var service = BrokerFixture.StartAnswering(dataDir, "mono-service", serviceHost, 50395);
             try
             {
-                Assert.True(BrokerFixture.Answers(50395, 30000));
                 Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                 Assert.True(service.WaitForExit(20000));
                 Assert.False(BrokerFixture.Answers(50395, 0));
