@@ -202,15 +202,6 @@ public class BxServiceBrokerMain
             // further down take effect because they are added before OpenAsync.
             myServer = new HttpSelfHostServer(config);
 
-            // Under Mono each pending receive of the self-host blocks a pool thread, up to
-            // MaxConcurrentRequests per server, as many as the pool's default maximum; the pool
-            // gets that many more threads at hand for the requests themselves.
-            int reserve = 2 * config.MaxConcurrentRequests, workers, ports;
-            ThreadPool.GetMaxThreads(out workers, out ports);
-            ThreadPool.SetMaxThreads(workers + reserve, ports + reserve);
-            ThreadPool.GetMinThreads(out workers, out ports);
-            ThreadPool.SetMinThreads(workers + reserve, ports);
-
             if (fIsSSLEnabled)
             {
                 configSSL =  CreateSelfHostConfig(BrokerConfiguration.Me.BaseAddressSSL);
@@ -315,6 +306,15 @@ public class BxServiceBrokerMain
 
             if (fIsSSLEnabled)
                 myServerSSL.OpenAsync().Wait();
+
+            // Under Mono each pending receive of the self-host blocks a pool thread, up to
+            // MaxConcurrentRequests per server, as many as the pool's default maximum; the pool
+            // gets that many more threads at hand for the requests themselves.
+            int reserve = 2 * config.MaxConcurrentRequests, workers, ports;
+            ThreadPool.GetMaxThreads(out workers, out ports);
+            ThreadPool.SetMaxThreads(workers + reserve, ports + reserve);
+            ThreadPool.GetMinThreads(out workers, out ports);
+            ThreadPool.SetMinThreads(workers + reserve, ports);
 
 			// The monitor loop runs on its own thread. Threads created this way are foreground by
 			// default.
