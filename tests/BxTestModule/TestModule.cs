@@ -111,10 +111,10 @@ namespace BxTestModule
         }
     }
 
-    /// <summary>POST api/write/N: a writing POST, sleeps N tenths of a second.</summary>
+    /// <summary>POST api/write/N: a writing POST (a long action, 30 s), sleeps N tenths of a second.</summary>
     public class WriteController : ApiController
     {
-        [HttpPost]
+        [HttpPost, BXLongAction(Duration = 30)]
         public string Post(int id)
         {
             Thread.Sleep(id * 100);
