@@ -105,7 +105,8 @@ namespace BxServiceBroker.Tests
             Assert.Equal(HttpStatusCode.OK, read.StatusCode);
             Assert.Equal(HttpStatusCode.OK, first.Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, second.Result.StatusCode);
-            Assert.True(WaitedMillis("/api/write/21") > 1000);
+            // Whichever write came in second waited for the first.
+            Assert.True(Math.Max(WaitedMillis("/api/write/20"), WaitedMillis("/api/write/21")) > 1000);
             Assert.True(WaitedMillis("/api/read/22") < 500);
 
             Assert.Equal(HttpStatusCode.InternalServerError, Post("api/write/2", null).StatusCode);
