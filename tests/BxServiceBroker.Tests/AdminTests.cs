@@ -64,8 +64,8 @@ namespace BxServiceBroker.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, slow.Result.StatusCode);
             Assert.DoesNotContain(GetJson("api/admin_tasks"), t => (string)t["ID"] == id);
 
-            var first = Task.Run(() => broker.Send(HttpMethod.Post, "api/write/60", "q1@DB\\u", new StringContent("")));
-            var second = Task.Run(() => broker.Send(HttpMethod.Post, "api/write/60", "q2@DB\\u", new StringContent("")));
+            var first = broker.SendAsync(HttpMethod.Post, "api/write/60", "q1@DB\\u", new StringContent(""));
+            var second = broker.SendAsync(HttpMethod.Post, "api/write/60", "q2@DB\\u", new StringContent(""));
             WaitFor(() => GetJson("api/admin_pools").Any(p => (string)p["Company"] == "DB" && p["QueueInfo"].Count() == 1 && p["TaskInfo"].Count() == 1));
             Assert.Equal(HttpStatusCode.OK, first.Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, second.Result.StatusCode);

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BxServiceBroker;
 using Xunit;
 
@@ -110,12 +111,17 @@ namespace BxServiceBroker.Tests
                 + "</Parameters><Databases><Database>DB</Database><Database>TWO</Database><Database>CHK</Database></Databases></Service></Services></BxServiceConfiguration>");
         }
 
-        public HttpResponseMessage Send(HttpMethod method, string path, string basicUser = null, HttpContent content = null)
+        public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string basicUser = null, HttpContent content = null)
         {
             var request = new HttpRequestMessage(method, path) { Content = content };
             if (basicUser != null)
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.GetEncoding("iso-8859-1").GetBytes(basicUser + ":pw")));
-            return Client.SendAsync(request).Result;
+            return Client.SendAsync(request);
+        }
+
+        public HttpResponseMessage Send(HttpMethod method, string path, string basicUser = null, HttpContent content = null)
+        {
+            return SendAsync(method, path, basicUser, content).Result;
         }
 
         public HttpResponseMessage Get(string path, string basicUser = null)

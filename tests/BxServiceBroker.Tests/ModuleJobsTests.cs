@@ -97,16 +97,18 @@ namespace BxServiceBroker.Tests
         [Fact]
         public void PoolRunsWritesOfOneDatabaseOneAfterTheOther()
         {
-            var first = Task.Run(() => Post("api/write/20", "w1@DB\\u"));
-            System.Threading.Thread.Sleep(300);
-            var second = Task.Run(() => Post("api/write/21", "w2@DB\\u"));
-            System.Threading.Thread.Sleep(300);
+            var pool = broker.ModuleManager.Pools["DB"];
+            Func<int, int, bool> poolHolds = (running, queued) => { lock (pool.entryLock) return pool.runningTasks.Count == running && pool.queuedTasks.Count == queued; };
+            var first = broker.SendAsync(HttpMethod.Post, "api/write/40", "w1@DB\\u", new StringContent(""));
+            AdminTests.WaitFor(() => poolHolds(1, 0));
+            var second = broker.SendAsync(HttpMethod.Post, "api/write/41", "w2@DB\\u", new StringContent(""));
+            AdminTests.WaitFor(() => poolHolds(1, 1));
             var read = Post("api/read/22", "r1@DB\\u");
             Assert.Equal(HttpStatusCode.OK, read.StatusCode);
             Assert.Equal(HttpStatusCode.OK, first.Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, second.Result.StatusCode);
             // Whichever write came in second waited for the first.
-            Assert.True(Math.Max(WaitedMillis("/api/write/20"), WaitedMillis("/api/write/21")) > 1000);
+            Assert.True(WaitedMillis("/api/write/41") > 1000);
             Assert.True(WaitedMillis("/api/read/22") < 500);
 
             Assert.Equal(HttpStatusCode.InternalServerError, Post("api/write/2", null).StatusCode);
