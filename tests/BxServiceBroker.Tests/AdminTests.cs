@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using BxServiceLib.Config.Catalog;
 using BxServiceLib.Configuration;
 using Ionic.Zip;

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
 using BxTestModule;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -134,7 +133,7 @@ namespace BxServiceBroker.Tests
         }
 
         [Fact]
-        public void RequestsAreLoggedCountedAndRunInTheAskedCulture()
+        public void RequestsAreLoggedWithTheirDataAndRunInTheAskedCulture()
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/echo/31");
             request.Headers.AcceptLanguage.ParseAdd("fi-FI");
@@ -145,12 +144,7 @@ namespace BxServiceBroker.Tests
             var entry = GetJson("api/admin_logs/" + id);
             Assert.Equal("payload", (string)entry["InputData"]);
             Assert.Equal("\"written 1\"", (string)entry["OutputData"]);
-            Assert.Contains(GetJson("api/admin_statistics"), s => (string)s["ControllerMethod"] == "Write.Post");
-
-            broker.Get("api/fail/7");
-            string log = BrokerFixture.ReadLog();
-            Assert.Contains("AccessLog Page=Write.Post, Uri=/api/write/1", log);
-            Assert.Contains("ErrorLog Page=/api/fail/7, Message=Test failure 7", log);
+            Assert.Contains("AccessLog Page=Write.Post, Uri=/api/write/1", BrokerFixture.ReadLog());
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace BxServiceBroker.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Equal("Test failure 1", Uri.UnescapeDataString(response.Headers.GetValues("ExceptionMessage").Single()));
             Assert.Contains("FailController.Get", Uri.UnescapeDataString(response.Headers.GetValues("StackTrace").Single()));
-            Assert.Contains("Message=Test failure 1", BrokerFixture.ReadLog());
+            Assert.Contains("ErrorLog Page=/api/fail/1, Message=Test failure 1", BrokerFixture.ReadLog());
         }
 
         [Fact]
