@@ -117,8 +117,9 @@ namespace BxServiceBroker
 
             // Run on a thread of its own: under Mono the self-host calls here from a delegate callback
             // on a pool thread, where Thread.Interrupt and Abort wait until the callback returns, so
-            // a kill would never reach the action.
-            return Task.Factory.StartNew(() => base.SendAsync(r, cancellationToken), cancellationToken,
+            // a kill would never reach the action. The body is buffered first, so that parameter
+            // binding and the invoker's LOGCOMMDATA input log both read it.
+            return Task.Factory.StartNew(() => { r.Content?.LoadIntoBufferAsync().Wait(); return base.SendAsync(r, cancellationToken); }, cancellationToken,
                 TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap().ContinueWith(responseToCompleteTask =>
             {
                 var response = responseToCompleteTask.Result;

@@ -85,9 +85,8 @@ namespace BxServiceBroker
 
         protected bool GetParameterBool(string name, bool defaultValue)
         {
-            if (ServiceEntry.GetParameter(name) != null &&
-                ServiceEntry.GetParameter(name).ToLower() =="true")
-                return true;
+            if (ServiceEntry.GetParameter(name) != null)
+                return ServiceEntry.GetParameter(name).ToLower() =="true";
             else
                 return defaultValue;
         }

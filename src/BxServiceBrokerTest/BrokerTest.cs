@@ -12,8 +12,10 @@ namespace BxServiceBrokerTest
             {
                 HttpResponseMessage response = client.GetAsync(new Uri(baseAddress, "api/admin_status")).Result;
                 string body = response.Content.ReadAsStringAsync().Result;
-                response.EnsureSuccessStatusCode();
-                Console.WriteLine("Self-test, api/admin_status: " + body);
+                // A 401 (ADMINPWD set, no cookie here) is an answer of the broker too.
+                if (response.StatusCode != System.Net.HttpStatusCode.Unauthorized)
+                    response.EnsureSuccessStatusCode();
+                Console.WriteLine("Self-test, api/admin_status: " + (int)response.StatusCode + " " + body);
             }
         }
     }

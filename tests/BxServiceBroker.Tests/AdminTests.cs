@@ -187,6 +187,7 @@ namespace BxServiceBroker.Tests
                     Assert.Equal(HttpStatusCode.Unauthorized, StatusWithCookie(null));
                     Assert.Equal(HttpStatusCode.Unauthorized, StatusWithCookie(Convert.ToBase64String(Encoding.UTF8.GetBytes("wrong"))));
                     Assert.Equal(HttpStatusCode.OK, StatusWithCookie(cookie));
+                    Assert.Null(Record.Exception(() => new BxServiceBrokerTest.BrokerTest().Test(broker.Client.BaseAddress)));
                 }
                 finally
                 {

@@ -47,7 +47,8 @@ namespace BxServiceBroker.Tests
             PlaceCertificate();
             WriteConfig(DataDir, Port, "BxTestModule.webapi.dll",
                 "<Parameter Name=\"SSLENABLE\" Value=\"true\" /><Parameter Name=\"SSLPORT\" Value=\"" + SslPort + "\" />"
-                + "<Parameter Name=\"KILLTIME\" Value=\"4\" /><Parameter Name=\"CONCURRENTTASKS\" Value=\"1\" /><Parameter Name=\"LOGCOMMDATA\" Value=\"true\" />");
+                + "<Parameter Name=\"KILLTIME\" Value=\"4\" /><Parameter Name=\"CONCURRENTTASKS\" Value=\"1\" /><Parameter Name=\"LOGCOMMDATA\" Value=\"true\" />"
+                + "<Parameter Name=\"DEBUGWRITELINELOG\" Value=\"true\" />");
             // Mono's WCF channel listener sometimes hands the self-host a null accept result
             // (HttpSelfHostServer.BeginAcceptChannel throws NullReferenceException): start again.
             for (int attempt = 1; ; attempt++)

@@ -139,12 +139,13 @@ namespace BxServiceBroker.Tests
             request.Headers.AcceptLanguage.ParseAdd("fi-FI");
             Assert.Contains("\"UICulture\":\"fi-FI\"", BrokerFixture.Body(broker.Client.SendAsync(request).Result));
 
-            Post("api/write/1", "l1@DB\\u", "payload");
+            // A body bound to the action's parameter is kept for the log too.
+            broker.Send(HttpMethod.Post, "api/item", null, new StringContent("\"plum\"", Encoding.UTF8, "application/json"));
             int id = (int)GetJson("api/admin_logs?limit=1")[0]["ID"];
             var entry = GetJson("api/admin_logs/" + id);
-            Assert.Equal("payload", (string)entry["InputData"]);
-            Assert.Equal("\"written 1\"", (string)entry["OutputData"]);
-            Assert.Contains("AccessLog Page=Write.Post, Uri=/api/write/1", BrokerFixture.ReadLog());
+            Assert.Equal("\"plum\"", (string)entry["InputData"]);
+            Assert.Equal("\"kept plum\"", (string)entry["OutputData"]);
+            Assert.Contains("AccessLog Page=Item.Post, Uri=/api/item", BrokerFixture.ReadLog());
         }
 
         [Fact]
@@ -161,6 +162,7 @@ namespace BxServiceBroker.Tests
                 Assert.Equal(Environment.MachineName, (string)reply["ServiceName"]);
                 Assert.Contains("http://" + (string)reply["EndpointAddress"] + ":" + BrokerFixture.Port + "/", (string)reply["EndpointHostname"]);
                 Assert.All(((string)reply["EndpointHostname"]).Split(' '), url => Assert.Matches("^http://.+:" + BrokerFixture.Port + "/$", url));
+                Assert.Contains("DEBUG DebugWriteline Discovery ping from: 127.0.0.1:" + port, BrokerFixture.ReadLog());
             }
         }
 

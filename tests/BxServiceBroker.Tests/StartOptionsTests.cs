@@ -39,7 +39,9 @@ namespace BxServiceBroker.Tests
             }
             finally
             {
-                Assert.Contains("BxTestModule: SetPorts 50393,0", StopAndRead(process));
+                string output = StopAndRead(process);
+                Assert.Contains("BxTestModule: SetPorts 50393,0", output);
+                Assert.Contains("DiscoveryService: False", output);
             }
         }
 

@@ -122,6 +122,16 @@ namespace BxTestModule
         }
     }
 
+    /// <summary>POST api/item: a read-only POST whose JSON body is bound to its parameter.</summary>
+    public class ItemController : ApiController
+    {
+        [HttpPost, BXReadOnlyAction]
+        public string Post([FromBody] string item)
+        {
+            return "kept " + item;
+        }
+    }
+
     /// <summary>POST api/read/N: a read-only POST, sleeps N tenths of a second.</summary>
     public class ReadController : ApiController
     {
