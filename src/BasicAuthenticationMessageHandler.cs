@@ -144,7 +144,7 @@ namespace BxServiceBroker
 
                 return response;
             },
-            TaskContinuationOptions.OnlyOnRanToCompletion);
+            TaskContinuationOptions.NotOnCanceled);
         }
 
         #endregion

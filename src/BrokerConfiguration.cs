@@ -104,6 +104,7 @@ namespace BxServiceBroker
 
             KillTimeSeconds = ServiceEntry.GetParameterInt(CONFENTRY_KILLTIME, 30);
             KillLongTimeSeconds = ServiceEntry.GetParameterInt(CONFENTRY_KILLLONGTIME, 300);
+            KillMemoryMegabytes = ServiceEntry.GetParameterInt(CONFENTRY_KILLMEMORY, 1000);
 
             DebugWritelineLogging = GetParameterBool(CONFENTRY_DEBUGWRITELINELOG, false);
             DiscoveryService = GetParameterBool(CONFENTRY_DISCOVERY, true);
@@ -192,7 +193,7 @@ namespace BxServiceBroker
             LoadConf();
 
             ModuleList = new List<string>(
-                ServiceEntry.GetParameter(CONFENTRY_MODULES).Split(new char[] { ',' }));
+                ServiceEntry.GetParameter(CONFENTRY_MODULES).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
 
             if (register)
             {

@@ -181,7 +181,11 @@ namespace BxServiceBroker
                 ti.SetThread(Thread.CurrentThread);
 
                 if (!String.IsNullOrEmpty(language))
-                    System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
+                {
+                    // A language the runtime does not know (such as "*") leaves the thread's culture as it is
+                    try { System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo(language); }
+                    catch (CultureNotFoundException) { }
+                }
 
                 ////////////////////// log input                
                 if (this.myModuleManager.LogInputOutputData)
@@ -276,10 +280,12 @@ namespace BxServiceBroker
                         runningTask = base.InvokeActionAsync(actionContext, cancellationToken);
                     }
                 }
-                catch (ThreadInterruptedException)
+                catch (ThreadInterruptedException e)
                 {
                     Logger.Warn("Thread interrupted (by process kill), request: {0}", ti.RequestUri);
                     ti.Exception = "Thread interrupted (by process kill)";
+                    // Interrupted while queued, before the action ran: answered as a failed action
+                    runningTask = Task.FromException<HttpResponseMessage>(e);
                 }
                 catch (ThreadAbortException)
                 {
@@ -310,6 +316,16 @@ namespace BxServiceBroker
                     lock (pe.waitLock)
                     {
                         Monitor.PulseAll(pe.waitLock);
+                    }
+                }
+                else if (pe != null && ti.TaskState == TaskState.InWaitingForRunning)
+                {
+                    // Killed while queued: its ID leaves the queue, or the ones behind it would never start
+                    lock (pe.entryLock)
+                    {
+                        var others = pe.queuedTasks.Where(id => id != ti.ID).ToList();
+                        pe.queuedTasks.Clear();
+                        others.ForEach(pe.queuedTasks.Enqueue);
                     }
                 }
                 myModuleManager.TaskEnded(ti);
@@ -456,9 +472,13 @@ namespace BxServiceBroker
 
         protected void AddLog(RequestLogEntry le)
         {
-            if (this.myRequestLogMemoryBuffer.Count > MEMORYRECORDS_NUM)
-                this.myRequestLogMemoryBuffer.RemoveAt(0);
-            this.myRequestLogMemoryBuffer.Add(le);
+            // Readers of RequestLog lock it too: access and error logs are added from different threads
+            lock (this.myRequestLogMemoryBuffer)
+            {
+                if (this.myRequestLogMemoryBuffer.Count > MEMORYRECORDS_NUM)
+                    this.myRequestLogMemoryBuffer.RemoveAt(0);
+                this.myRequestLogMemoryBuffer.Add(le);
+            }
         }
 
         public void LogAccess(ActionTaskInfo ti, DateTimeOffset now, double totalElapsedMillisecs, double runningElapsedMillisecs)

@@ -589,12 +589,12 @@ public class BxServiceBrokerMain
     // try to load dll, suppose config has been placed in same directory as service
     private Assembly CurrentDomain_AssemblyResolve (object sender, ResolveEventArgs args)
     {
-        // Without a requesting assembly there is no version to compare with, so the default load
-        // failure stands.
+        // Without a requesting assembly (named in the log line below) the default load failure
+        // stands.
         if (args.RequestingAssembly == null)
             return null;
 
-        var reqVersion = args.RequestingAssembly.GetName().Version; 
+        var reqVersion = new AssemblyName(args.Name).Version; 
 
         Assembly    myAssembly = null, objExecutingAssembly;
 
@@ -619,7 +619,7 @@ public class BxServiceBrokerMain
                     if (File.Exists(assemblyFilePath))
                     {
                         var foundVersion = AssemblyName.GetAssemblyName(assemblyFilePath).Version;
-                        // The file's version is compared with the requesting assembly's version
+                        // The file's version is compared with the version asked for in args.Name
                         // (reqVersion).
                         if (foundVersion.CompareTo (reqVersion) == 0)
                         {

@@ -138,7 +138,15 @@ namespace BxServiceBroker
             // share the discovery port.
             udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             udpClient.ExclusiveAddressUse = false;
-            udpClient.Client.Bind(localEndpoint);
+            try
+            {
+                udpClient.Client.Bind(localEndpoint);
+            }
+            catch (Exception)
+            {
+                udpClient.Close();
+                throw;
+            }
 
             DiscoveryCommon.UdpState localRcvState = new DiscoveryCommon.UdpState(localEndpoint, udpClient);
 

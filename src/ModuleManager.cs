@@ -119,7 +119,7 @@ namespace BxServiceBroker
                 System.DateTime date = new System.DateTime(2000, 1, 1).Add(
                             new System.TimeSpan(
                             864000000000 * v.Build // days
-                            + 20000000 * v.Revision) // 2/10 sec
+                            + 20000000L * v.Revision) // 2/10 sec
                         );
                 if (v.Build == 0) return v.ToString(3);
                 else return String.Format("{0} ({1})", v.ToString(3), date.ToString("yyyy-MM-dd"));
@@ -394,14 +394,17 @@ namespace BxServiceBroker
                     {
                         Dictionary<String, AccessTokenContainer> actc = null;
 
-                        if (myAccessTokens.TryGetValue(ti.Company, out actc))
+                        lock (myAccessTokenLock)
                         {
-                            foreach (AccessTokenContainer acnt in actc.Values)
+                            if (myAccessTokens.TryGetValue(ti.Company, out actc))
                             {
-                                AccessTokenEntry ate = null;
-                                if (acnt.connections.TryGetValue(ti.AccessToken, out ate))
+                                foreach (AccessTokenContainer acnt in actc.Values)
                                 {
-                                    ate.lastAccess = now;
+                                    AccessTokenEntry ate = null;
+                                    if (acnt.connections.TryGetValue(ti.AccessToken, out ate))
+                                    {
+                                        ate.lastAccess = now;
+                                    }
                                 }
                             }
                         }
@@ -598,12 +601,18 @@ namespace BxServiceBroker
         public IList<RequestLogEntry> GetLogsReverseOrder(int limit)
         {
             // A lot of cloning --> but little complicated situation
-            var revlog = (from item in myRequestLogger.RequestLog select (item.CloneWithoutDetails())).Reverse().Take(limit).ToList();
-            return revlog;
+            lock (myRequestLogger.RequestLog)
+            {
+                var revlog = (from item in myRequestLogger.RequestLog select (item.CloneWithoutDetails())).Reverse().Take(limit).ToList();
+                return revlog;
+            }
         }
         public List<RequestStatistics> GetPageStatitics()
         {
-            return myRequestStatistics.Values.ToList();
+            lock (myTaskLock)
+            {
+                return myRequestStatistics.Values.ToList();
+            }
         }
 
         public int UptimeSeconds
@@ -617,7 +626,10 @@ namespace BxServiceBroker
 
         public RequestLogEntry GetLog(int id)
         {
-            return myRequestLogger.RequestLog.FirstOrDefault(x => x.ID == id);
+            lock (myRequestLogger.RequestLog)
+            {
+                return myRequestLogger.RequestLog.FirstOrDefault(x => x.ID == id);
+            }
         }
 
         public StatusInfo GetStatusInfo()
@@ -709,11 +721,14 @@ namespace BxServiceBroker
             bool removed = false;
             Dictionary<String, AccessTokenContainer> actc = null;
 
-            if (myAccessTokens.TryGetValue(company, out actc))
+            lock (myAccessTokenLock)
             {
-                foreach (AccessTokenContainer acnt in actc.Values)
+                if (myAccessTokens.TryGetValue(company, out actc))
                 {
-                    if (acnt.connections.Remove(accessToken)) removed = true;
+                    foreach (AccessTokenContainer acnt in actc.Values)
+                    {
+                        if (acnt.connections.Remove(accessToken)) removed = true;
+                    }
                 }
             }
             return removed;

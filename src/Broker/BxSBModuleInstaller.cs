@@ -80,55 +80,70 @@ namespace BxServiceBroker.Broker
 
             string tempfilename = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllBytes(tempfilename, installerPackageData);
-            ZipFile zipped = new ZipFile(tempfilename);
-
+            ZipFile zipped = null;
             string moduleName = null;
-            foreach (Ionic.Zip.ZipEntry zipentry in zipped.Entries)
+            try
             {
-                if (zipentry.FileName.EndsWith(DEFAULTWEBAPIDLLSUFFIX, StringComparison.InvariantCultureIgnoreCase))
+                zipped = new ZipFile(tempfilename);
+
+                foreach (Ionic.Zip.ZipEntry zipentry in zipped.Entries)
                 {
-                    moduleName = zipentry.FileName.Substring(0, zipentry.FileName.Length - DEFAULTWEBAPIDLLSUFFIX.Length);
-                }
-            }
-            if (zipped.EntryFileNames.Contains(PACKAGEINFOXML))
-            {
-                try
-                {
-                    MemoryStream ms = new MemoryStream();
-                    zipped[PACKAGEINFOXML].Extract(ms);
-                    ms.Position = 0;
-                    XmlDocument doc = new XmlDocument();
-                    doc.Load(ms);
-                    XmlNode node = doc.SelectSingleNode("//ModuleName");
-                    if (node != null)
+                    if (zipentry.FileName.EndsWith(DEFAULTWEBAPIDLLSUFFIX, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        moduleName = node.InnerText;
+                        moduleName = zipentry.FileName.Substring(0, zipentry.FileName.Length - DEFAULTWEBAPIDLLSUFFIX.Length);
                     }
                 }
-                catch (Exception e)
+                if (zipped.EntryFileNames.Contains(PACKAGEINFOXML))
                 {
-                    throw new Exception("Cannot read package xml data " + e.Message, e);
+                    try
+                    {
+                        MemoryStream ms = new MemoryStream();
+                        zipped[PACKAGEINFOXML].Extract(ms);
+                        ms.Position = 0;
+                        XmlDocument doc = new XmlDocument();
+                        doc.Load(ms);
+                        XmlNode node = doc.SelectSingleNode("//ModuleName");
+                        if (node != null)
+                        {
+                            moduleName = node.InnerText;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Exception("Cannot read package xml data " + e.Message, e);
+                    }
                 }
+                if (moduleName == null)
+                    throw new Exception("Cannot determine module name");
+                if (moduleName.ToLower().EndsWith(".dll"))
+                    moduleName = moduleName.Substring(0, moduleName.Length - ".dll".Length);
+                Logger.Info(" Module name: " + moduleName);
+
+                string modDir = GetDirectoryForModule(moduleName);
+                Logger.Info(" Target directory: " + modDir);
+                // Every entry must land inside the module directory, checked before the old module is moved away
+                string modDirPath = Path.GetFullPath(modDir) + Path.DirectorySeparatorChar;
+                foreach (Ionic.Zip.ZipEntry zipentry in zipped.Entries)
+                {
+                    if (!Path.GetFullPath(Path.Combine(modDir, zipentry.FileName)).StartsWith(modDirPath, StringComparison.OrdinalIgnoreCase))
+                        throw new Exception("Invalid entry path: " + zipentry.FileName);
+                }
+
+                if (Directory.Exists(modDir))
+                {
+                    string backupDir = GetBackupDirectorForModule(moduleName);
+                    MoveDirectoryContents(modDir, backupDir);
+                }
+                Directory.CreateDirectory(modDir);
+
+
+                zipped.ExtractAll(modDir);
             }
-            if (moduleName == null)
-                throw new Exception("Cannot determine module name");
-            if (moduleName.ToLower().EndsWith(".dll"))
-                moduleName = moduleName.Substring(0, moduleName.Length - ".dll".Length);
-            Logger.Info(" Module name: " + moduleName);
-
-            string modDir = GetDirectoryForModule(moduleName);
-            Logger.Info(" Target directory: " + modDir);
-
-            if (Directory.Exists(modDir))
+            finally
             {
-                string backupDir = GetBackupDirectorForModule(moduleName);
-                MoveDirectoryContents(modDir, backupDir);
+                zipped?.Dispose();
+                File.Delete(tempfilename);
             }
-            Directory.CreateDirectory(modDir);
-
-
-            zipped.ExtractAll(modDir);
-            zipped.Dispose();
             Logger.Info(" Extract done");
 
             BrokerConfiguration.Me.RegisterInstalledModule(moduleName);

@@ -63,11 +63,23 @@ namespace BxServiceBroker.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, slow.Result.StatusCode);
             Assert.DoesNotContain(GetJson("api/admin_tasks"), t => (string)t["ID"] == id);
 
-            var first = broker.SendAsync(HttpMethod.Post, "api/write/60", "q1@DB\\u", new StringContent(""));
+            // A queued write that is killed answers 500 and leaves the queue: the next one queued still runs.
+            var pool = broker.ModuleManager.Pools["DB"];
+            Func<int, int, bool> poolHolds = (running, queued) => { lock (pool.entryLock) return pool.runningTasks.Count == running && pool.queuedTasks.Count == queued; };
+            var first = broker.SendAsync(HttpMethod.Post, "api/write/150", "q1@DB\\u", new StringContent(""));
+            WaitFor(() => poolHolds(1, 0));
             var second = broker.SendAsync(HttpMethod.Post, "api/write/60", "q2@DB\\u", new StringContent(""));
-            WaitFor(() => GetJson("api/admin_pools").Any(p => (string)p["Company"] == "DB" && p["QueueInfo"].Count() == 1 && p["TaskInfo"].Count() == 1));
+            WaitFor(() => poolHolds(1, 1));
+            lock (pool.entryLock)
+                id = pool.queuedTasks.Peek();
+            Assert.Equal(HttpStatusCode.NoContent, broker.Send(HttpMethod.Delete, "api/admin_tasks/" + id).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, second.Result.StatusCode);
+            Assert.Contains("interrupted", Uri.UnescapeDataString(second.Result.Headers.GetValues("ExceptionMessage").Single()));
+            var third = broker.SendAsync(HttpMethod.Post, "api/write/1", "q3@DB\\u", new StringContent(""));
+            WaitFor(() => poolHolds(1, 1));
             Assert.Equal(HttpStatusCode.OK, first.Result.StatusCode);
-            Assert.Equal(HttpStatusCode.OK, second.Result.StatusCode);
+            Assert.True(third.Wait(20000));
+            Assert.Equal(HttpStatusCode.OK, third.Result.StatusCode);
         }
 
         [Fact]
@@ -148,6 +160,19 @@ namespace BxServiceBroker.Tests
             byte[] packageXml = Encoding.UTF8.GetBytes("<Module><ModuleName>Other</ModuleName></Module>");
             Assert.Equal("\"Other\"", BrokerFixture.Body(Install(Zip(("package.xml", packageXml), ("Any.webapi.dll", dll)))));
             Assert.True(File.Exists(Path.Combine(modules, "Other", "Any.webapi.dll")));
+
+            // An entry whose path leaves the module folder stops the install before anything is written.
+            using (var stream = new MemoryStream())
+            {
+                using (var archive = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Create, true))
+                    foreach (string name in new[] { "Escape.webapi.dll", "..\\..\\outside.txt" })
+                        using (var entry = archive.CreateEntry(name).Open())
+                            entry.Write(dll, 0, dll.Length);
+                var escaping = Install(stream.ToArray());
+                Assert.Equal(HttpStatusCode.InternalServerError, escaping.StatusCode);
+                Assert.Equal("Invalid entry path: ..\\..\\outside.txt", Uri.UnescapeDataString(escaping.Headers.GetValues("ExceptionMessage").Single()));
+                Assert.False(File.Exists(Path.Combine(modules, "..", "outside.txt")));
+            }
 
             Assert.Equal(HttpStatusCode.NoContent, broker.Send(HttpMethod.Delete, "api/admin_modules/Sample").StatusCode);
             Assert.DoesNotContain("Sample", ConfiguredModules().Split(','));

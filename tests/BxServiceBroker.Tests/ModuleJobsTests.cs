@@ -184,11 +184,12 @@ namespace BxServiceBroker.Tests
             string moduleDir = Path.Combine(broker.DataDir, "BX", "BX Service Broker", "Modules");
             Directory.CreateDirectory(moduleDir);
             string file = Path.Combine(moduleDir, "System.Windows.Forms.dll");
-            File.Copy(Path.Combine(BrokerFixture.BinDir, "BxTestModule.webapi.dll"), file, true);
+            // A file of the version asked for, not of the requesting module's version (1.0.0.0).
+            File.Copy(Path.Combine(BrokerFixture.BinDir, "Newtonsoft.Json.dll"), file, true);
 
             var requesting = typeof(TestModule).Assembly;
             var resolve = typeof(BxServiceBrokerMain).GetMethod("CurrentDomain_AssemblyResolve", BindingFlags.NonPublic | BindingFlags.Instance);
-            var args = new ResolveEventArgs("System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089", requesting);
+            var args = new ResolveEventArgs("System.Windows.Forms, Version=" + AssemblyName.GetAssemblyName(file).Version + ", Culture=neutral, PublicKeyToken=b77a5c561934e089", requesting);
             Assert.NotNull(resolve.Invoke(broker.Broker, new object[] { null, args }));
             Assert.Contains("Try to load assembly BxTestModule.webapi, Version=1.0.0.0 from " + file, BrokerFixture.ReadLog());
 

@@ -25,6 +25,7 @@ namespace BxServiceBroker.Tests
             string config = File.ReadAllText(Path.Combine(broker.DataDir, "BX", "BxServiceConfiguration.xml"));
             Assert.Contains("Name=\"EXITIFANYMODULELOADINGFAILS\" Value=\"true\"", config);
             Assert.Contains("Name=\"KILLTIME\" Value=\"4\"", config);
+            Assert.Equal(1000, BrokerConfiguration.Me.KillMemoryMegabytes);
 
             string status = BrokerFixture.Body(broker.Get("api/admin_status"));
             Assert.Contains("{\"ModuleName\":\"BxTestModule.webapi.dll\",\"RunStatus\":\"OK\"", status);
