@@ -425,7 +425,7 @@ namespace BxServiceBroker
         public void InstallModule(ModuleInfo module)
         {
             // --> Common install function... 
-            module.ModuleName = BxSBModuleInstaller.InstallModule2(module.InstallerPackageData);
+            module.ModuleName = BxSBModuleInstaller.InstallModule(module.InstallerPackageData);
             myModuleInfo.Add(new ModuleInfo()
             {
                 ModuleName = module.ModuleName,

@@ -19,7 +19,7 @@ namespace BxServiceBroker.Broker
         protected const string BACKUPMODULESSUBDIR = @"Modules\backup";
         protected const string PACKAGEINFOXML = "package.xml";
 
-        public static string GetBackupDirectorForModule(string moduleName)
+        public static string GetBackupDirectoryForModule(string moduleName)
         {
             string backupdir = System.IO.Path.Combine(Util.GetCommonApplicationDataPath(USERDATASUBDIR, true), BACKUPMODULESSUBDIR);
             backupdir = CombineWithinDirectory(backupdir, moduleName + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
@@ -70,7 +70,7 @@ namespace BxServiceBroker.Broker
         }
         private static NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public static string InstallModule2(byte[] installerPackageData)
+        public static string InstallModule(byte[] installerPackageData)
         {
 
             if (installerPackageData == null)
@@ -131,7 +131,7 @@ namespace BxServiceBroker.Broker
 
                 if (Directory.Exists(modDir))
                 {
-                    string backupDir = GetBackupDirectorForModule(moduleName);
+                    string backupDir = GetBackupDirectoryForModule(moduleName);
                     MoveDirectoryContents(modDir, backupDir);
                 }
                 Directory.CreateDirectory(modDir);
