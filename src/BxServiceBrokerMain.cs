@@ -108,10 +108,10 @@ public class BxServiceBrokerMain
     protected HttpSelfHostConfiguration CreateSelfHostConfig (Uri address)
     {
         var result = new CustomHttpSelfHostConfiguration(address);
-        // Both limits are int.MaxValue (0x7FFFFFFF is 2147483647), so large request and response
-        // bodies are not cut off by the binding.
+        // Both limits are int.MaxValue, so large request and response bodies are not cut off by
+        // the binding.
         result.MaxBufferSize = int.MaxValue;
-        result.MaxReceivedMessageSize = 0x7FFFFFFF;
+        result.MaxReceivedMessageSize = int.MaxValue;
 
         result.Routes.MapHttpRoute(
             "DefaultApi",

@@ -118,8 +118,8 @@ namespace BxServiceBroker
             {
                 System.DateTime date = new System.DateTime(2000, 1, 1).Add(
                             new System.TimeSpan(
-                            864000000000 * v.Build // days
-                            + 20000000L * v.Revision) // 2/10 sec
+                            TimeSpan.TicksPerDay * v.Build // days
+                            + 20000000L * v.Revision) // 2 sec
                         );
                 if (v.Build == 0) return v.ToString(3);
                 else return String.Format("{0} ({1})", v.ToString(3), date.ToString("yyyy-MM-dd"));
