@@ -46,10 +46,7 @@ namespace BxServiceBroker
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            var r = request;
-            var pn = r.RequestUri.AbsolutePath;
-
-            if (pn.StartsWith("/api/"))
+            if (request.RequestUri.AbsolutePath.StartsWith("/api/"))
             {
                 // All checkings will be handled by ServiceModule
             }
@@ -58,16 +55,16 @@ namespace BxServiceBroker
                 // Resource accesses
                 return Task<HttpResponseMessage>.Factory.StartNew(() =>
                 {
-                    var response = r.CreateResponse(HttpStatusCode.Unauthorized);
+                    var response = request.CreateResponse(HttpStatusCode.Unauthorized);
                     response.StatusCode = HttpStatusCode.Redirect;
                     response.Headers.Location = new Uri(ADMINPAGE, UriKind.Relative);
                     return response;
                 });
             }
 
-            r.Properties.Add("BX_DATABASE", "");
-            r.Properties.Add("BX_USER", "");
-            r.Properties.Add("BX_ACCESSTOKEN", "");
+            request.Properties.Add("BX_DATABASE", "");
+            request.Properties.Add("BX_USER", "");
+            request.Properties.Add("BX_ACCESSTOKEN", "");
 
             if (request.Headers.Authorization != null)
             {
@@ -100,9 +97,9 @@ namespace BxServiceBroker
                             username = itms[1];
                         }
 
-                        r.Properties["BX_DATABASE"] = database;
-                        r.Properties["BX_USER"] = username;
-                        r.Properties["BX_ACCESSTOKEN"] = company;
+                        request.Properties["BX_DATABASE"] = database;
+                        request.Properties["BX_USER"] = username;
+                        request.Properties["BX_ACCESSTOKEN"] = company;
 
                         Thread.CurrentPrincipal = principal;
 
@@ -119,7 +116,7 @@ namespace BxServiceBroker
             // on a pool thread, where Thread.Interrupt and Abort wait until the callback returns, so
             // a kill would never reach the action. The body is buffered first, so that parameter
             // binding and the invoker's LOGCOMMDATA input log both read it.
-            return Task.Factory.StartNew(() => { r.Content?.LoadIntoBufferAsync().Wait(); return base.SendAsync(r, cancellationToken); }, cancellationToken,
+            return Task.Factory.StartNew(() => { request.Content?.LoadIntoBufferAsync().Wait(); return base.SendAsync(request, cancellationToken); }, cancellationToken,
                 TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap().ContinueWith(responseToCompleteTask =>
             {
                 var response = responseToCompleteTask.Result;
@@ -153,7 +150,6 @@ namespace BxServiceBroker
 
         bool ValidateUser(Credentials credentials)
         {
-            bool validUser = false;
             return true;
         }
 

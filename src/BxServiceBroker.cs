@@ -386,8 +386,7 @@ namespace BxServiceBroker
             var deviceName = request.Headers.FirstOrDefault(x => x.Key == "X-Device-Name");
             if (deviceName.Key == null || deviceName.Value == null)
                 return null;
-            var id = deviceName.Value.FirstOrDefault();
-            return id;
+            return deviceName.Value.FirstOrDefault();
         }
 
         public static string GetClientDeviceID(HttpRequestMessage request)
@@ -395,8 +394,7 @@ namespace BxServiceBroker
             var deviceName = request.Headers.FirstOrDefault(x => x.Key == "X-Device-ID");
             if (deviceName.Key == null || deviceName.Value == null)
                 return null;
-            var id = deviceName.Value.FirstOrDefault();
-            return id;
+            return deviceName.Value.FirstOrDefault();
         }
 
         public static string GetClientProcessID(HttpRequestMessage request)
@@ -404,8 +402,7 @@ namespace BxServiceBroker
             var deviceName = request.Headers.FirstOrDefault(x => x.Key == "X-Process-ID");
             if (deviceName.Key == null || deviceName.Value == null)
                 return null;
-            var id = deviceName.Value.FirstOrDefault();
-            return id;
+            return deviceName.Value.FirstOrDefault();
         }
 
         public static string GetClientProcessUser(HttpRequestMessage request)
@@ -413,8 +410,7 @@ namespace BxServiceBroker
             var deviceName = request.Headers.FirstOrDefault(x => x.Key == "X-Process-User");
             if (deviceName.Key == null || deviceName.Value == null)
                 return null;
-            var id = deviceName.Value.FirstOrDefault();
-            return id;
+            return deviceName.Value.FirstOrDefault();
         }
 
         public static string GetCompanyFromRequest(HttpRequestMessage request)
@@ -500,10 +496,9 @@ namespace BxServiceBroker
         protected RequestLogEntry CreateRequestLogEntryFromRequest(HttpRequestMessage request, HttpResponseMessage response)
         {
             string responsestring = response.Content.ReadAsStringAsync().Result;
-            string id = MyApiControllerActionInvoker.GetClientIpAddress(request);
             return new RequestLogEntry()
             {
-                ClientAddress = id,
+                ClientAddress = MyApiControllerActionInvoker.GetClientIpAddress(request),
                 ClientDeviceID = MyApiControllerActionInvoker.GetClientDeviceID(request),
                 RequestUri = request.RequestUri.PathAndQuery,
                 OutputData = responsestring,

@@ -219,11 +219,7 @@ public class BxServiceBrokerMain
             // resolvers, the authentication handlers and BrokerReady.
             var unity = new Microsoft.Practices.Unity.UnityContainer();
 
-            {
-                var RequestLogger = new RequestLogger();
-
-                unity.RegisterInstance(RequestLogger);
-            }
+            unity.RegisterInstance(new RequestLogger());
 
             unity.RegisterInstance<IModuleManager>(modMan);
 
@@ -529,7 +525,7 @@ public class BxServiceBrokerMain
         // refused connection, counts as a free port.
         try
         {
-            string body = RESTLib.HttpGet(uri.AbsoluteUri, false , null, null);
+            RESTLib.HttpGet(uri.AbsoluteUri, false , null, null);
 
             return true;
         }
@@ -596,11 +592,7 @@ public class BxServiceBrokerMain
 
         var reqVersion = new AssemblyName(args.Name).Version; 
 
-        Assembly    myAssembly = null, objExecutingAssembly;
-
-        objExecutingAssembly = Assembly.GetExecutingAssembly();
-
-        AssemblyName[] arrReferencedAssmblies = objExecutingAssembly.GetReferencedAssemblies();
+        AssemblyName[] arrReferencedAssmblies = Assembly.GetExecutingAssembly().GetReferencedAssemblies();
 
         string  assemblyFilePath = "";
 
@@ -657,9 +649,7 @@ public class BxServiceBrokerMain
         if (!File.Exists(assemblyFilePath))
             return null;
 
-        myAssembly = Assembly.LoadFrom(assemblyFilePath);
-
-        return myAssembly;
+        return Assembly.LoadFrom(assemblyFilePath);
     }
 
 }

@@ -44,9 +44,7 @@ namespace BxServiceBroker
 
             serializer.Serialize(jsonWriter, objectToSerialize);
 
-            byte[] serializedData = Encoding.UTF8.GetBytes( textWriter.ToString() );
-
-            return serializedData;
+            return Encoding.UTF8.GetBytes( textWriter.ToString() );
         }
 
         /// <summary>
@@ -65,9 +63,7 @@ namespace BxServiceBroker
 
             var textReader = new JsonTextReader(new StringReader(readJsonString));
 
-            T objectToReturn = serializer.Deserialize<T>(textReader);
-
-            return objectToReturn;
+            return serializer.Deserialize<T>(textReader);
         }
 
         #endregion

@@ -169,9 +169,7 @@ namespace BxServiceBroker
                 // reply target.
                 byte[] receiveBytes = u.EndReceive(ar, ref e);
                  
-                DiscoveryCommon.ServiceClientInfo clientPing = null;
-
-                clientPing = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(receiveBytes);
+                DiscoveryCommon.ServiceClientInfo clientPing = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(receiveBytes);
 
                 if (clientPing != null)
                 {

@@ -244,10 +244,9 @@ namespace BxServiceBroker
                 MethodInfo mi = type.GetMethod("Initialize");
                 if (mi != null)
                 {
-                    object retValue = null;
                     object typeObject = Activator.CreateInstance(type, null);
                     Object[] args = new object[] { container, DatabaseEntry.FromList(bxServiceConfigurationManager.GetDatabasesForService(serviceEntry.ID)) };
-                    retValue = mi.Invoke(typeObject, args);
+                    mi.Invoke(typeObject, args);
 
                     // FIRST PASS ONLY LICENSE CHECKERS: 
                     // If this is an instance of the IModuleAccessChecker then add an instance of it
@@ -603,8 +602,7 @@ namespace BxServiceBroker
             // A lot of cloning --> but little complicated situation
             lock (myRequestLogger.RequestLog)
             {
-                var revlog = (from item in myRequestLogger.RequestLog select (item.CloneWithoutDetails())).Reverse().Take(limit).ToList();
-                return revlog;
+                return (from item in myRequestLogger.RequestLog select (item.CloneWithoutDetails())).Reverse().Take(limit).ToList();
             }
         }
         public List<RequestStatistics> GetPageStatitics()
