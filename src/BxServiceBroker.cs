@@ -391,26 +391,26 @@ namespace BxServiceBroker
 
         public static string GetClientDeviceID(HttpRequestMessage request)
         {
-            var deviceName = request.Headers.FirstOrDefault(x => x.Key == "X-Device-ID");
-            if (deviceName.Key == null || deviceName.Value == null)
+            var deviceID = request.Headers.FirstOrDefault(x => x.Key == "X-Device-ID");
+            if (deviceID.Key == null || deviceID.Value == null)
                 return null;
-            return deviceName.Value.FirstOrDefault();
+            return deviceID.Value.FirstOrDefault();
         }
 
         public static string GetClientProcessID(HttpRequestMessage request)
         {
-            var deviceName = request.Headers.FirstOrDefault(x => x.Key == "X-Process-ID");
-            if (deviceName.Key == null || deviceName.Value == null)
+            var processID = request.Headers.FirstOrDefault(x => x.Key == "X-Process-ID");
+            if (processID.Key == null || processID.Value == null)
                 return null;
-            return deviceName.Value.FirstOrDefault();
+            return processID.Value.FirstOrDefault();
         }
 
         public static string GetClientProcessUser(HttpRequestMessage request)
         {
-            var deviceName = request.Headers.FirstOrDefault(x => x.Key == "X-Process-User");
-            if (deviceName.Key == null || deviceName.Value == null)
+            var processUser = request.Headers.FirstOrDefault(x => x.Key == "X-Process-User");
+            if (processUser.Key == null || processUser.Value == null)
                 return null;
-            return deviceName.Value.FirstOrDefault();
+            return processUser.Value.FirstOrDefault();
         }
 
         public static string GetCompanyFromRequest(HttpRequestMessage request)

@@ -159,10 +159,10 @@ public class BxServiceBrokerMain
                 }
             }
 
-            string  sDiagLogFile = BxServiceLib.Base.Util.GetCommonApplicationDataPath(DIAGLOGDIR, true);
+            string  sDiagLogDir = BxServiceLib.Base.Util.GetCommonApplicationDataPath(DIAGLOGDIR, true);
             // Publishes the diagnostic log directory as a process environment variable. Modules
             // loaded into this process can read it, and child processes inherit it.
-            Environment.SetEnvironmentVariable("BXSBDIAGLOG", sDiagLogFile);
+            Environment.SetEnvironmentVariable("BXSBDIAGLOG", sDiagLogDir);
 
             // Must come before any access to BrokerConfiguration.Me below.
             BrokerConfiguration.RegisterConfigurationDefinition();
@@ -317,8 +317,8 @@ public class BxServiceBrokerMain
 			myProcessMonitor = new ControllerProcessMonitor(modMan);
 
             Console.WriteLine("before Thread start");
-            var myMonitorThread = new Thread(new ThreadStart(myProcessMonitor.Run));
-            myMonitorThread.Start();
+            var monitorThread = new Thread(new ThreadStart(myProcessMonitor.Run));
+            monitorThread.Start();
 
             Console.WriteLine("Listening on " + BrokerConfiguration.Me.BaseAddress);
 
@@ -443,10 +443,10 @@ public class BxServiceBrokerMain
 
         Logger.Info(string.Empty);
 
-        LogServiceConfigurationServiceConfig();
+        LogServiceConfigurationDatabases();
     }
 
-    private void LogServiceConfigurationServiceConfig ()
+    private void LogServiceConfigurationDatabases ()
     {
         Logger.Info("ServiceConfiguration Databases");
 
@@ -592,15 +592,15 @@ public class BxServiceBrokerMain
 
         var reqVersion = new AssemblyName(args.Name).Version; 
 
-        AssemblyName[] arrReferencedAssmblies = Assembly.GetExecutingAssembly().GetReferencedAssemblies();
+        AssemblyName[] arrReferencedAssemblies = Assembly.GetExecutingAssembly().GetReferencedAssemblies();
 
         string  assemblyFilePath = "";
 
         // Only names that match, by simple name, an assembly this executable references are
         // searched for in the module directories; any other name falls through with an empty path.
-        foreach (AssemblyName strAssemblyName in arrReferencedAssmblies)
+        foreach (AssemblyName referencedAssemblyName in arrReferencedAssemblies)
         {
-            if (strAssemblyName.FullName.Substring(0, strAssemblyName.FullName.IndexOf(","))
+            if (referencedAssemblyName.FullName.Substring(0, referencedAssemblyName.FullName.IndexOf(","))
                 == args.Name.Substring(0, args.Name.IndexOf(",")))
             {
                 foreach (var assDir in myAssemblyDirectories)

@@ -69,14 +69,14 @@ namespace BxServiceBroker
         // check long running processes and kill
         protected void CheckRunawayProcessesAndKill()
         {
-            IList<ActionTaskInfo>   myTasks;
+            IList<ActionTaskInfo>   tasks;
 
             // Tasks not yet started have no Start value and are skipped below.
-            myTasks = myModuleManager.RunningTasksInfo;
+            tasks = myModuleManager.RunningTasksInfo;
 
             var now = DateTimeOffset.Now;
 
-            foreach (var task in myTasks)
+            foreach (var task in tasks)
             {
                 if (task.Start.HasValue)
                 {

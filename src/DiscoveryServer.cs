@@ -33,15 +33,15 @@ namespace BxServiceBroker
             var entry = Dns.GetHostEntry("LocalHost");
             string hostname = entry.HostName;
 
-            string myEndpointHostname2 = GetLocalhostFQDN();
+            string localhostFQDN = GetLocalhostFQDN();
 
             var http = https ? "https://" : "http://";
 
             var hosts = new List<string>();
 
-            if (myEndpointHostname2 != hostname)
+            if (localhostFQDN != hostname)
                 hosts.Add(string.Format("{0}{1}:{2}/", http, hostname, port.ToString()));   
-            hosts.Add(string.Format("{0}{1}:{2}/", http, myEndpointHostname2, port.ToString()));          
+            hosts.Add(string.Format("{0}{1}:{2}/", http, localhostFQDN, port.ToString()));          
             hosts.Add(string.Format("{0}{1}:{2}/", http, sIPAddress, port.ToString()));
 
             return hosts;
@@ -62,15 +62,15 @@ namespace BxServiceBroker
             var entry = Dns.GetHostEntry("LocalHost");
             string  hostname = entry.HostName;
 
-            string myEndpointHostname2 = GetLocalhostFQDN ();
+            string localhostFQDN = GetLocalhostFQDN ();
 
              var http = https ? "https://" : "http://";
 
             var hosts = new List<string>();
 
-            if (myEndpointHostname2 != hostname)
+            if (localhostFQDN != hostname)
                 hosts.Add(string.Format("{0}{1}:{2}/", http, hostname, port.ToString()));   
-            hosts.Add(string.Format("{0}{1}:{2}/", http, myEndpointHostname2, port.ToString()));          
+            hosts.Add(string.Format("{0}{1}:{2}/", http, localhostFQDN, port.ToString()));          
             hosts.Add(string.Format("{0}{1}:{2}/", http, myEndpointAddress, port.ToString()));
             // Clients receive all candidate URLs in one space-separated string and can try each
             // one.
@@ -208,13 +208,13 @@ namespace BxServiceBroker
 
         private void SendServerPingBack(DiscoveryCommon.ServiceClientInfo client, IPAddress senderAddress)
         {
-            IPEndPoint localEndPoint;
+            IPEndPoint replyEndPoint;
 
             byte[] responseBytes;
 
             using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
-                localEndPoint = new IPEndPoint(senderAddress, client.Port);
+                replyEndPoint = new IPEndPoint(senderAddress, client.Port);
 
                 responseBytes = DiscoveryCommon.SerializeObject<DiscoveryCommon.ServiceInfo>(new DiscoveryCommon.ServiceInfo(myServerName, myEndpointAddress, myServices, myEndpointHostname));
 
@@ -225,7 +225,7 @@ namespace BxServiceBroker
 
 
 
-                s.SendTo(responseBytes, localEndPoint);
+                s.SendTo(responseBytes, replyEndPoint);
 
                 s.Close();
             }

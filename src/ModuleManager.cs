@@ -153,30 +153,30 @@ namespace BxServiceBroker
             // Find directory of this module
 
             String currdir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            String barepdir = BxServiceLib.Base.Util.GetCommonApplicationDataPath(USERDATASUBDIR, true);
-            String moduledir = Path.Combine(barepdir, MODULESSUBDIR);
+            String userDataDir = BxServiceLib.Base.Util.GetCommonApplicationDataPath(USERDATASUBDIR, true);
+            String moduledir = Path.Combine(userDataDir, MODULESSUBDIR);
             Logger.Info("Module base directory: {0}", moduledir);
             myAssemblyDirs = new List<string>();
             myAssemblyDirs.Add(currdir);
             myAssemblyDirs.Add(moduledir);
-            foreach (String awm in BrokerConfiguration.Me.ModuleList)
+            foreach (String moduleEntry in BrokerConfiguration.Me.ModuleList)
             {
-                if (String.IsNullOrEmpty(awm)) continue;
+                if (String.IsNullOrEmpty(moduleEntry)) continue;
 
-                String bitem = awm;
+                String moduleName = moduleEntry;
                 String optsubdir = null;
-                // If the bitem contains directoryname, separate it.
-                if (bitem.Contains(Path.DirectorySeparatorChar))
+                // If the module name contains a directory name, separate it.
+                if (moduleName.Contains(Path.DirectorySeparatorChar))
                 {
-                    optsubdir = Path.GetDirectoryName(bitem);
-                    bitem = Path.GetFileName(bitem);
+                    optsubdir = Path.GetDirectoryName(moduleName);
+                    moduleName = Path.GetFileName(moduleName);
                 }
                 ModuleInfo mi = new ModuleInfo();
-                mi.ModuleName = bitem;
+                mi.ModuleName = moduleName;
                 mi.RunStatus = "OK";
                 mi.Version = "";
-                Logger.Info("Module: " + bitem);
-                string moduledllfile = bitem;
+                Logger.Info("Module: " + moduleName);
+                string moduledllfile = moduleName;
                 // Because module can be either application or system module
                 // we look in both system and applications directories
                 String searchdir = currdir;
@@ -220,13 +220,13 @@ namespace BxServiceBroker
                     Assembly ass = Assembly.LoadFrom(fullpath);
                     mi.Version = GetVersionStringFromAssembly(ass);
                     
-                    Logger.Info("Module: " + bitem + ", Version: " + mi.Version);
+                    Logger.Info("Module: " + moduleName + ", Version: " + mi.Version);
                     InitializeModule(ass, container, bxServiceConfigurationManager, serviceEntry, forcePort);
                     Assemblies.Add(ass);
                 }
                 catch (Exception ex)
                 {
-                    String err = String.Format("Module load error. Module={0} Error={1}", bitem, ex.ToString());
+                    String err = String.Format("Module load error. Module={0} Error={1}", moduleName, ex.ToString());
                     mi.RunStatus = err;
                     Logger.Error(err);
                 }
